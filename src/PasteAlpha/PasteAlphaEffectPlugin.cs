@@ -37,6 +37,25 @@ namespace PasteAlphaEffect
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int LoadString(IntPtr hInstance, uint uID, StringBuilder lpBuffer, int nBufferMax);
+
+        private static string LoadLocalizedString(string libraryName, uint ident, string defaultText)
+        {
+            try
+            {
+                IntPtr libraryHandle = GetModuleHandle(libraryName);
+                StringBuilder text = new StringBuilder(1024);
+                if (libraryHandle != IntPtr.Zero && LoadString(libraryHandle, ident, text, text.Capacity) > 0)
+                {
+                    return text.ToString();
+                }
+            }
+            catch (TypeLoadException)
+            {
+                // Not Windows: no such library (DllNotFoundException) or entry point.
+            }
+
+            return defaultText;
+        }
         #endregion
 
         public static string StaticName
