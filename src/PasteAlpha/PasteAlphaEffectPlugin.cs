@@ -385,8 +385,8 @@ namespace PasteAlphaEffect
 
                     if (IsCancelRequested) return;
 
-                    float posv = (float)((Amount3.First + 1) / 2) * clipboardSurface.Height + x;
-                    float posh = (float)((Amount3.Second + 1) / 2) * clipboardSurface.Width + y;
+                    float posv = (float)((Amount3.First + 1) / 2) * clipboardSurface.Width + x;
+                    float posh = (float)((Amount3.Second + 1) / 2) * clipboardSurface.Height + y;
 
                     float GetClampedX, GetClampedY;
 

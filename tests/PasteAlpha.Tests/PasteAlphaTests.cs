@@ -106,13 +106,13 @@ namespace PasteAlpha.Tests
             Assert.Equal(new[] { 0xC3000000u }, Render(image, clipboard, "Amount2=Amount2Option2", "Amount6=true"));
         }
 
-        // Placement (0, 0) moves x by half the clipboard's height, zoom 2 halves the step, and the clipboard repeats.
+        // Placement (0, 0) moves x by half the clipboard's width, zoom 2 halves the step, and the clipboard repeats.
         [Fact]
         public void PlacementAndZoomSampleBilinearOrNearestNeighbor()
         {
             uint[] image = { 0, 0, 0, 0 }, clipboard = { 0xFF000000, 0xFFFFFFFF };
-            Assert.Equal(new[] { 0x40000000u, 0xBF000000u, 0xBF000000u, 0x40000000u }, Render(image, clipboard, "Amount3=0,0", "Amount4=2"));
-            Assert.Equal(new[] { 0u, 0xFF000000u, 0xFF000000u, 0u }, Render(image, clipboard, "Amount3=0,0", "Amount4=2", "Amount5=true"));
+            Assert.Equal(new[] { 0x80000000u, 0xFF000000u, 0x80000000u, 0u }, Render(image, clipboard, "Amount3=0,0", "Amount4=2"));
+            Assert.Equal(new[] { 0u, 0xFF000000u, 0u, 0u }, Render(image, clipboard, "Amount3=0,0", "Amount4=2", "Amount5=true"));
         }
 
         [Fact]
