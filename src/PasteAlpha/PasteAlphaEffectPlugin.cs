@@ -385,23 +385,23 @@ namespace PasteAlphaEffect
 
                     if (IsCancelRequested) return;
 
-                    float posv = (float)((Amount3.First + 1) / 2) * clipboardSurface.Width + x;
-                    float posh = (float)((Amount3.Second + 1) / 2) * clipboardSurface.Height + y;
+                    float posX = (float)((Amount3.First + 1) / 2) * clipboardSurface.Width + x;
+                    float posY = (float)((Amount3.Second + 1) / 2) * clipboardSurface.Height + y;
 
-                    float GetClampedX, GetClampedY;
+                    float sampleX, sampleY;
 
-                    GetClampedX = posv * (float)zoom;
-                    GetClampedY = posh * (float)zoom;
+                    sampleX = posX * (float)zoom;
+                    sampleY = posY * (float)zoom;
 
                     // Nearest neighbor sampling?
 
                     if (Amount5)
                     {
-                        GetClampedX = (float)Math.Round(GetClampedX);
-                        GetClampedY = (float)Math.Round(GetClampedY);
+                        sampleX = (float)Math.Round(sampleX);
+                        sampleY = (float)Math.Round(sampleY);
                     }
 
-                    clipPixel = clipboardSurface.GetBilinearSampleWrapped(GetClampedX, GetClampedY);
+                    clipPixel = clipboardSurface.GetBilinearSampleWrapped(sampleX, sampleY);
                     clipPixel = desaturateOp.Apply(clipPixel);
 
                     // Modify alpha by clipboard image.
