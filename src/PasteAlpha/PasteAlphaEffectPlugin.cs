@@ -93,7 +93,7 @@ namespace PasteAlphaEffect
 
         private void rtb_LinkClicked(object sender, LinkClickedEventArgs e)
         {
-            Services.GetService<PaintDotNet.AppModel.IShellService>().LaunchUrl((IWin32Window)null, e.LinkText);
+            Services.GetService<PaintDotNet.AppModel.IShellService>().LaunchUrl(null, e.LinkText);
             btn_HelpBoxOKButton.Focus();
         }
 
@@ -128,10 +128,9 @@ namespace PasteAlphaEffect
             // get assembly to allow reading of embedded text file
             Assembly _assembly = Assembly.GetExecutingAssembly();
 
-            string resourceName = helpContent;
             string rtfstring = "";
 
-            using (Stream stream = _assembly.GetManifestResourceStream(resourceName))
+            using (Stream stream = _assembly.GetManifestResourceStream(helpContent))
             using (StreamReader reader = new StreamReader(stream))
             {
                 rtfstring = reader.ReadToEnd();
